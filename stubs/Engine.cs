@@ -149,8 +149,13 @@ namespace FrooxEngine
             Components.Clear();
             foreach (string type in data.Components)
                 AttachComponent((Component)Activator.CreateInstance(typeof(Slot).Assembly.GetType(type, true)!)!);
+            LoadChildren(data.Children);
+        }
+
+        public void LoadChildren(List<DataTreeDictionary> children)
+        {
             Children.Clear();
-            foreach (DataTreeDictionary child in data.Children)
+            foreach (DataTreeDictionary child in children)
                 AddSlot(child.Name).LoadObject(child);
         }
     }

@@ -36,9 +36,7 @@ public class Workspace : Component
     public void LoadWorkspaceData(DataTreeDictionary data)
     {
         IsLoadingWorkspace = true;
-        Slot.Children.Clear();
-        foreach (DataTreeDictionary child in data.Children)
-            Slot.AddSlot(child.Name).LoadObject(child);
+        Slot.LoadChildren(data.Children);
         CurrentWorkspacePath = WorkspacePath.Value;
         _currentOwnerId = Cloud.CurrentUserID;
         IsLoadingWorkspace = false;
