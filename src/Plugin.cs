@@ -219,10 +219,12 @@ public class Plugin : BasePlugin
         {
             await default(ToBackground);
             var data = entity.Data.ToDataWithReferences(entity.Cloud, forceCopyReferences: true);
-            // When no data is produced, nothing is written and onDone is never called.
-            if (data == null) return;
-            using var dataTreeStream = File.Create(GetEntityFilePath(entity));
-            DataTreeConverter.Save(data.Value.data, dataTreeStream, DataTreeFormat.Binary);
+            // When no data is produced, nothing is written, but onDone is still called.
+            if (data != null)
+            {
+                using var dataTreeStream = File.Create(GetEntityFilePath(entity));
+                DataTreeConverter.Save(data.Value.data, dataTreeStream, DataTreeFormat.Binary);
+            }
             await default(ToWorld);
             onDone();
         });

@@ -132,7 +132,7 @@ public class PluginTests
 
         bool done = false;
         Plugin.SaveFavoriteEntityLocally(FavoriteEntity.Home, () => done = true);
-        Assert.False(done || File.Exists(Plugin.GetEntityFilePath(FavoriteEntity.Home)));
+        Assert.True(done && !File.Exists(Plugin.GetEntityFilePath(FavoriteEntity.Home)));
         Slot slot = new(Userspace.UserspaceWorld) { Name = "Spawn" };
         EntityInterface spawned = await Spawn(FavoriteEntity.Home, slot);
         Assert.Equal((slot, "Spawn"), (spawned.Slot, slot.Name));
