@@ -119,7 +119,7 @@ namespace LocalStuff
             }
         }
 
-        public static async IAsyncEnumerable<DataFeedItem> EnumerateWorskpaceDataFeed(IReadOnlyList<string> path, IReadOnlyList<string> groupingKeys)
+        public static async IAsyncEnumerable<DataFeedItem> EnumerateWorkspaceDataFeed(IReadOnlyList<string> path, IReadOnlyList<string> groupingKeys)
         {
             // Only Workspace components under the userspace root slot are listed.
             var userspace = global::FrooxEngine.Userspace.UserspaceWorld;

@@ -56,7 +56,7 @@ public class Plugin : BasePlugin
 
         // The dummy value only gives the settings a place to show the stored items list.
         Config.Bind("Workspaces", "Workspaces", new dummy(), new ConfigDescription("",
-            configAttributes: new CustomDataFeed(DataFeedMethod: ModSettings.EnumerateWorskpaceDataFeed)));
+            configAttributes: new CustomDataFeed(DataFeedMethod: ModSettings.EnumerateWorkspaceDataFeed)));
 
         Config.Bind("Entity Interfaces", "Entity Interfaces", new dummy(), new ConfigDescription("",
             configAttributes: new CustomDataFeed(DataFeedMethod: ModSettings.EnumerateEntityInterfaceDataFeed)));
