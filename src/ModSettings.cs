@@ -104,11 +104,11 @@ namespace LocalStuff
                                 label.Value = GetStatusText(SaveState.Saving);
                                 enabled.Value = false;
 
-                                Plugin.SaveFavoriteEntityLocally(entity, delegat);
+                                Plugin.SaveFavoriteEntityLocally(entity, OnSaved);
 
                                 // This runs when the save completes, turning the row to Saved and
                                 // re-enabling the button.
-                                void delegat()
+                                void OnSaved()
                                 {
                                     label.Value = GetStatusText(SaveState.Saved);
                                     enabled.Value = true;
@@ -157,9 +157,9 @@ namespace LocalStuff
                                 label.Value = GetStatusText(SaveState.Saving);
                                 enabled.Value = false;
 
-                                Plugin.SaveWorkspaceLocally(space, delegat);
+                                Plugin.SaveWorkspaceLocally(space, OnSaved);
 
-                                void delegat()
+                                void OnSaved()
                                 {
                                     label.Value = GetStatusText(SaveState.Saved);
                                     enabled.Value = true;
