@@ -20,7 +20,6 @@ namespace LocalStuff
         
         private static string GetStatusText(SaveState state)
         {        
-            string align = "<align=right>";
             string alpha;
 
             switch (state)
@@ -42,15 +41,13 @@ namespace LocalStuff
                     throw new System.ArgumentOutOfRangeException(nameof(state), state, null);
             }
             
-            return align + alpha + "</align></alpha>";
+            return "<align=right>" + alpha + "</align></alpha>";
         }
 
         public static async IAsyncEnumerable<DataFeedItem> EnumerateEntityInterfaceDataFeed(IReadOnlyList<string> path, IReadOnlyList<string> groupingKeys)
         {
-            foreach (object obj in System.Enum.GetValues(typeof(FavoriteEntity)))
+            foreach (FavoriteEntity entity in System.Enum.GetValues<FavoriteEntity>())
             {
-                FavoriteEntity entity = (FavoriteEntity)obj;
-
                 // User, CloudVariable and CloudVariableDefinition never get a row; every other
                 // FavoriteEntity value gets a label and a button.
                 if (entity == FavoriteEntity.User || entity == FavoriteEntity.CloudVariable  || entity == FavoriteEntity.CloudVariableDefinition) continue;
@@ -122,9 +119,8 @@ namespace LocalStuff
         public static async IAsyncEnumerable<DataFeedItem> EnumerateWorkspaceDataFeed(IReadOnlyList<string> path, IReadOnlyList<string> groupingKeys)
         {
             // Only Workspace components under the userspace root slot are listed.
-            var userspace = global::FrooxEngine.Userspace.UserspaceWorld;
-            List<global::FrooxEngine.Workspace> loadedWorkspaces =
-                userspace.RootSlot.GetComponentsInChildren<global::FrooxEngine.Workspace>(
+            List<Workspace> loadedWorkspaces =
+                Userspace.UserspaceWorld.RootSlot.GetComponentsInChildren<Workspace>(
                     null, false, false, null);
 
             foreach (Workspace space in loadedWorkspaces)
