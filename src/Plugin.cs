@@ -116,7 +116,6 @@ public class Plugin : BasePlugin
                 // Skip to cloud behavior
                 return true;
             }
-            var traverse = Traverse.Create(__instance);
             // Outside userspace, for another user, during a load or while updates are suspended,
             // both local and cloud loading are skipped.
             if (__instance.World != Userspace.UserspaceWorld || __instance.User.Target != __instance.LocalUser || __instance.IsLoadingWorkspace || __instance.SuspendUpdates.Value)
@@ -127,11 +126,10 @@ public class Plugin : BasePlugin
             {
                 // The private owner field is set to the current user when a workspace is already
                 // loaded under a different owner.
-                traverse.Field("_currentOwnerId").SetValue(__instance.Cloud.CurrentUserID);
+                Traverse.Create(__instance).Field("_currentOwnerId").SetValue(__instance.Cloud.CurrentUserID);
             }
-            string path = __instance.WorkspacePath.Value;
             // The requested path is already loaded, so there is nothing to reload.
-            if (path == __instance.CurrentWorkspacePath)
+            if (__instance.WorkspacePath.Value == __instance.CurrentWorkspacePath)
             {
                 return false;
             }
@@ -170,7 +168,7 @@ public class Plugin : BasePlugin
         }
         public static async Task<object?> SpawnEntityPatched<T>(Slot slot, string filePath, Delegate _fallback) where T : class
         {
-            // The file is read and parsed off the world thread. The await on 158 returns to it
+            // The file is read and parsed off the world thread. The await on ToWorld returns to it
             // before the slot is touched.
             await default(ToBackground);
             using var dataTreeStream = File.OpenRead(filePath);
